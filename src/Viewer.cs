@@ -1,0 +1,7 @@
+/*
+ * Viewer choices; Install moves Off to Replays on a first install.
+ */
+namespace Dow4ModManager
+{
+    enum Viewer { Off, Replays, Observer }
+}
