@@ -160,7 +160,7 @@ namespace Dow4ModManager
                 // the assembly version first, then the file version; 0.0.0 and 1.0.0 count as unset
                 try
                 {
-                    var av = System.Reflection.AssemblyName.GetAssemblyName(p).Version;
+                    var av = AssemblyName.GetAssemblyName(p).Version;
                     // Math.Max turns a missing build (-1) into 0, so an assembly version of "2.3"
                     // becomes "2.3.0".
                     if (av != null && !(av.Major == 1 && av.Minor == 0 && av.Build == 0) &&
