@@ -80,7 +80,7 @@ namespace Dow4ModManager
             needed = manifest == null ? new List<Package>() : Updater.Needed(mods, manifest);
             var have = Updater.Installed(mods);
             foreach (var p in manifest?.Packages ?? needed)
-                list.Items.Add(new ListViewItem(new[] { Updater.NameOf(p.Id), have.TryGetValue(p.Id, out var v) ? v : "-",
+                list.Items.Add(new ListViewItem(new[] { p.Name, have.TryGetValue(p.Id, out var v) ? v : "-",
                                                         p.Version, needed.Contains(p) ? "yes" : "" }));
             install.Enabled = needed.Count > 0;
             viewer.Items.Clear();
